@@ -14,6 +14,12 @@ namespace ProFlightCombat.Rhino
     /// </summary>
     public class AxisCurveManager
     {
+        // the HID usage ids of the axes, as the axis reports carry them.
+        public enum eAxis
+        {
+            Axis_X = 0x30
+        }
+
         // public properties
         public RhinoDevice Device
         {

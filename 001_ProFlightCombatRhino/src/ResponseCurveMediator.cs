@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Collections.Generic;
 
-using ProFlightCombat.Rhino.Properties;
 using ProFlightCombat.Rhino.Devices;
 using Zalvazo.Devices;
 using Zalvazo.Helpers;
@@ -341,6 +340,7 @@ namespace ProFlightCombat.Rhino
                     if (hidId == m_selectedAxis.HidId)
                     {
                         // update the display also.
+                        m_responseCurveControl.Values.CopyCurveValues(currentAxis.CurrentValues);
                         m_responseCurveControl.UpdateCurve();
                     }
                 }
