@@ -88,7 +88,7 @@ namespace Zalvazo.Devices
         /// <summary>
         /// Opens the interface attached at the link name, as the library opens a device path.
         /// </summary>
-        protected static T Open<T>(string linkName) where T : Device
+        internal static T Open<T>(string linkName) where T : Device
         {
             lock (s_attached)
             {
@@ -159,11 +159,6 @@ namespace Zalvazo.Devices
             {
                 reader.OnValueChanged(new HidControlEventArgs(usageId, value));
             }
-        }
-
-        internal static HidDevice OpenHid(string linkName)
-        {
-            return Open<HidDevice>(linkName);
         }
 
         internal int ReceiveFeature(byte[] report)
@@ -254,7 +249,7 @@ namespace Zalvazo.Devices
         private readonly HidDevice m_interface;
 
         public GroupedDevice(string linkName)
-            : this(HidDevice.OpenHid(linkName))
+            : this(Open<HidDevice>(linkName))
         {
         }
 
@@ -297,7 +292,7 @@ namespace Zalvazo.Devices
 
         public HidDeviceReader(string linkName)
         {
-            m_interface = HidDevice.OpenHid(linkName);
+            m_interface = Device.Open<HidDevice>(linkName);
         }
 
         public event EventHandler<HidDataEventArgs> HidDataReceived;

@@ -122,19 +122,25 @@ namespace Rhino.Tests
             Assert.Equal(new[] { "failed", "started", "finished" }, events);
         }
 
+        static (double x, double y) Crosshair(CurveValues stored, int reported)
+        {
+            AxisControl axis = new AxisControl();
+            axis.BitCount = 10;
+            axis.StoredValues = stored;
+            axis.GetCrossHairPositionPercentage(reported, out double x, out double y);
+            return (x, y);
+        }
+
         [Fact]
         public void LiveCrosshairPlacesReportedValuesOnTheStoredCurve()
         {
             // the device reports the curve's output; full output is reached at 3/4 of the input.
-            AxisControl axis = new AxisControl();
-            axis.BitCount = 10;
-            axis.StoredValues = new CurveValues(AxisX, CurveType.Linear, 500, 1000, 0, 511, 0);
+            CurveValues stored = new CurveValues(AxisX, CurveType.Linear, 500, 1000, 0, 511, 0);
 
-            double x, y;
-            axis.GetCrossHairPositionPercentage(767, out x, out y);
+            (double x, double y) = Crosshair(stored, 767);
             Assert.Equal(0.625, x, 0.002);
             Assert.Equal(0.75, y, 0.002);
-            axis.GetCrossHairPositionPercentage(255, out x, out y);
+            (x, y) = Crosshair(stored, 255);
             Assert.Equal(0.375, x, 0.002);
             Assert.Equal(0.25, y, 0.002);
         }
@@ -142,12 +148,8 @@ namespace Rhino.Tests
         [Fact]
         public void CrosshairAtTheCentreSitsInTheMiddleOfTheDeadband()
         {
-            AxisControl axis = new AxisControl();
-            axis.BitCount = 10;
-            axis.StoredValues = new CurveValues(AxisX, CurveType.Linear, 1000, 1000, 200, 511, 0);
+            (double x, double y) = Crosshair(new CurveValues(AxisX, CurveType.Linear, 1000, 1000, 200, 511, 0), 511);
 
-            double x, y;
-            axis.GetCrossHairPositionPercentage(511, out x, out y);
             Assert.Equal(0.5, x, 0.002);
             Assert.Equal(0.5, y, 0.002);
         }
