@@ -47,16 +47,16 @@ namespace Zalvazo.Devices
         protected bool IsDisposed { get; private set; }
 
         /// <summary>
-        /// True while this interface is attached and not disposed.
+        /// True while this interface is plugged in, disposed or not.
         /// </summary>
-        protected bool IsPresent
+        protected bool IsAttached
         {
             get
             {
                 lock (s_attached)
                 {
                     Device attached;
-                    return !IsDisposed && s_attached.TryGetValue(LinkName, out attached) && attached == this;
+                    return s_attached.TryGetValue(LinkName, out attached) && attached == this;
                 }
             }
         }
@@ -73,7 +73,7 @@ namespace Zalvazo.Devices
         {
             lock (s_attached)
             {
-                if (IsPresent)
+                if (IsAttached)
                 {
                     s_attached.Remove(LinkName);
                 }
@@ -163,7 +163,7 @@ namespace Zalvazo.Devices
 
         internal int ReceiveFeature(byte[] report)
         {
-            if (!IsPresent)
+            if (!IsAttached)
             {
                 return -1;
             }
@@ -414,7 +414,7 @@ namespace Zalvazo.Devices.WinUSB
 
         public void UploadData(byte[] data)
         {
-            if (!IsPresent)
+            if (IsDisposed || !IsAttached)
             {
                 if (UploadFailed != null)
                 {
