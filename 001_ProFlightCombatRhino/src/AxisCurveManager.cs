@@ -76,7 +76,7 @@ namespace ProFlightCombat.Rhino
             // 2048-point table used for display.
             byte[] data = curve.GetResponseCurveData(bitCount, values.CenterIndex);
             // The device is told which axis's table is about to arrive. Bulk upload starts only
-            // when SetFeature returns 0.
+            // when SetFeature returns 0; otherwise the upload fails.
             int result = m_device.Control.SetFeature(BuildSetFeaturePacket(AxisCurveManager.AxisDataStoreId, AxisCurveManager.AxisResponseTableUpdate, (ushort)hidId));
             if (result == 0)
             {
@@ -88,6 +88,10 @@ namespace ProFlightCombat.Rhino
                 m_updatingAxis = hidId;
                 m_updatingValues = values;
                 m_device.Bulk.UploadData(data);
+            }
+            else
+            {
+                m_threadHelper.MakeThreadSafe(this.FireUploadFailedEvent, new System.IO.ErrorEventArgs(new System.IO.IOException("The device refused the table update for axis " + hidId + " (status " + result + ").")));
             }
         }
 

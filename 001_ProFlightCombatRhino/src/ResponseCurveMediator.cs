@@ -389,8 +389,11 @@ namespace ProFlightCombat.Rhino
         void Event_AxesManager_UploadFailed(object sender, System.IO.ErrorEventArgs e)
         {
             // A failed upload keeps the edited values as they are, so the axis still shows changes
-            // pending and Apply becomes available again.
-            m_uploadingToAxis.UserControl.EndProgress();
+            // pending and Apply becomes available again. A refused upload fails before it starts.
+            if (m_uploadingToAxis != null)
+            {
+                m_uploadingToAxis.UserControl.EndProgress();
+            }
             m_uploadingToAxis = null;
             m_responseCurveControl.IsEnabled = true;
             UpdateApplyButtonStatus();
