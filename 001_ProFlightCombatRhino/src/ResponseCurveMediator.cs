@@ -23,7 +23,7 @@ namespace ProFlightCombat.Rhino
             m_responseCurveControl = responseCurveControl;
             responseCurveControl.ValueChanged += new EventHandler(Event_CurveEditor_ValueChanged);
 
-            m_axesManager.AxisDataReceived += new EventHandler<AxisDataReceivedEventArgs>(Event_AxesManager_AxisDataRecieved);
+            m_axesManager.AxisDataReceived += new EventHandler<AxisDataReceivedEventArgs>(Event_AxesManager_AxisDataReceived);
             m_axesManager.UploadFailed += new EventHandler<System.IO.ErrorEventArgs>(Event_AxesManager_UploadFailed);
             m_axesManager.UploadFinished += new EventHandler(Event_AxesManager_UploadFinished);
             m_axesManager.UploadProgressUpdated += new EventHandler<Zalvazo.Devices.BulkDevice.ProgressEventArgs>(Event_AxesManager_UploadProgressUpdated);
@@ -317,7 +317,7 @@ namespace ProFlightCombat.Rhino
         }
 
         // Event Handlers
-        void Event_AxesManager_AxisDataRecieved(object sender, AxisDataReceivedEventArgs e)
+        void Event_AxesManager_AxisDataReceived(object sender, AxisDataReceivedEventArgs e)
         {
             // need to update the stored values.
             uint hidId = e.Values.HidId;

@@ -8,7 +8,7 @@ namespace X_56_Rhino_Profiler
 {
 	public partial class Profiler : Window
 	{
-        private static readonly string StFilename = Saitek.Folders.ProgramsRoot + @"\X56\HUD.exe";
+        private static readonly string HudFilename = Saitek.Folders.ProgramsRoot + @"\X56\HUD.exe";
 
         private static readonly System.Drawing.Icon ProfiledIcon = Properties.Resources.RhinoProfiled;
         private static readonly System.Drawing.Icon UnprofiledIcon = Properties.Resources.RhinoUnprofiled;
@@ -49,7 +49,7 @@ namespace X_56_Rhino_Profiler
             }
 
             // Create a "Device Group" profiler for all devices of the set.
-            DeviceGroupProfiler rhinoProfiler = new DeviceGroupProfiler(DisplayName, UnprofiledIcon, ProfiledIcon, StFilename, m_profileDirectory);
+            DeviceGroupProfiler rhinoProfiler = new DeviceGroupProfiler(DisplayName, UnprofiledIcon, ProfiledIcon, HudFilename, m_profileDirectory);
             // Both devices share one group profiler, so stick and throttle switch profiles
             // together.
             rhinoProfiler.AddSupportedDevice(0x0738, 0x2221);

@@ -123,8 +123,8 @@ namespace ProFlightCombat.Rhino.Pages
         /// Default curve uploaded to every axis before sampling, so the sampled position is
         /// measured through a known curve rather than the user's own.
         /// </summary>
-        private CurveValues m_initalValues = new CurveValues((uint)AxisCurveManager.eAxis.Axis_X, CurveType.Linear, 1000,
-                                                             1000, 0, 500, 0);
+        private CurveValues m_initialValues = new CurveValues((uint)AxisCurveManager.eAxis.Axis_X, CurveType.Linear, 1000,
+                                                              1000, 0, 500, 0);
 
         public override void OnApplyTemplate()
         {
@@ -193,7 +193,7 @@ namespace ProFlightCombat.Rhino.Pages
                 {
                     UpdateStringForAxis(axis.Name);
                     m_threadHelper.MakeThreadSafe(UpdateText, m_uploadingAxisString);
-                    if (!UploadAxisData(axis, m_initalValues))
+                    if (!UploadAxisData(axis, m_initialValues))
                     {
                         m_threadHelper.MakeThreadSafe(Close);
                         return;
