@@ -136,7 +136,7 @@ namespace ProFlightCombat.Rhino
              * */
 
             // calculate the raw value converted
-            int axisValue = (int)((double)value / (double)MaxAxisValue * (double)AxisControl.CurveLookupArraySize);
+            int axisValue = (int)((double)value / MaxAxisValue * AxisControl.CurveLookupArraySize);
 
             // start looking from index zero to 2^n - 1 of the array of values, looking for instances of the same
             // value which indicate areas where the axis is nulled.
@@ -148,12 +148,12 @@ namespace ProFlightCombat.Rhino
 
             // some of the values may have a reverse curve, make a note of this so that we look through the 
             // array in the correct direction.
-            bool isArrayReversed = m_curveValues[0] > m_curveValues[(int)CurveLookupArraySize - 1];
+            bool isArrayReversed = m_curveValues[0] > m_curveValues[CurveLookupArraySize - 1];
 
             // After the first match, axisValue is replaced by the table value found. The loop then
             // extends over the run of equal values (a flat, nulled stretch) and stops at the first
             // different value.
-            for (i = 0; i < (int)CurveLookupArraySize; i++)
+            for (i = 0; i < CurveLookupArraySize; i++)
             {
                 if (isArrayReversed == true)
                 {
@@ -243,7 +243,7 @@ namespace ProFlightCombat.Rhino
                 if (firstIndex == -1)
                 {
                     // the response curve is below the lowest value of the axis
-                    firstIndex = (int)CurveLookupArraySize -1;
+                    firstIndex = CurveLookupArraySize - 1;
                 }
 
                 // Reaching here means the loop ran to the end, so i is 2048 and lastIndex becomes
@@ -260,7 +260,7 @@ namespace ProFlightCombat.Rhino
                 if (firstIndex == -1)
                 {
                     // the response curve is below the lowest value of the axis
-                    firstIndex = (int)CurveLookupArraySize - 1;
+                    firstIndex = CurveLookupArraySize - 1;
                 }
 
                 // As in the reversed branch, this clamps an unterminated run to index 2047.
@@ -286,10 +286,10 @@ namespace ProFlightCombat.Rhino
             i = firstIndex + (difference / 2);
 
             // return our values back.
-            x = (double)i / (double)CurveLookupArraySize;
+            x = (double)i / CurveLookupArraySize;
             // y reads the table at the midpoint, so a nulled stretch shows the crosshair at the
             // centre of the flat section.
-            y = (double)m_curveValues[i] / (double)CurveLookupArraySize;
+            y = (double)m_curveValues[i] / CurveLookupArraySize;
         }
     }
 }
